@@ -115,6 +115,15 @@ namespace dcjhelper.Tests
 			return helper;
 		}
 
+		// a helper in folder, connected on its main port, with the served "list" loaded by initmd5
+		private NetworkStream startAndLoadList()
+		{
+			startHelper(folder);
+			NetworkStream stream = connect(ports[0]);
+			sendCommand(stream, "initmd5," + webUrl + "list");
+			return stream;
+		}
+
 		private NetworkStream connect(int port)
 		{
 			return new TcpClient("127.0.0.1", port).GetStream();
@@ -169,9 +178,7 @@ namespace dcjhelper.Tests
 			files["list"] = md5List("res/a.swf", MD5_NEW);
 			serveFile("a.swf", "a1");
 			serveFile("c.swf", "c1");
-			startHelper(folder);
-			NetworkStream stream = connect(ports[0]);
-			sendCommand(stream, "initmd5," + webUrl + "list");
+			NetworkStream stream = startAndLoadList();
 			Assert.Equal("a1", getFile(stream, "res/a.swf"));
 			Assert.Equal("a1", File.ReadAllText(Path.Combine(folder, "res/a.swf")));
 			Assert.Equal("c1", getFile(stream, "res/c.swf"));
@@ -198,9 +205,7 @@ namespace dcjhelper.Tests
 		{
 			serveFile("list", "not zlib data");
 			serveFile("a.swf", "A");
-			startHelper(folder);
-			NetworkStream stream = connect(ports[0]);
-			sendCommand(stream, "initmd5," + webUrl + "list");
+			NetworkStream stream = startAndLoadList();
 			Assert.Equal("A", getFile(stream, "a.swf"));
 			Assert.Equal("A", File.ReadAllText(Path.Combine(folder, "a.swf")));
 		}
@@ -230,9 +235,7 @@ namespace dcjhelper.Tests
 			File.WriteAllText(Path.Combine(folder, "res/a.swf"), "a0");
 			files["list"] = md5List("res/a.swf", MD5_NEW);
 			serveFile("a.swf", "a1");
-			startHelper(folder);
-			NetworkStream stream = connect(ports[0]);
-			sendCommand(stream, "initmd5," + webUrl + "list");
+			NetworkStream stream = startAndLoadList();
 			Assert.Equal("a1", getFile(stream, "res/a.swf"));
 			for (int i = 0; i < 75 && !saved.Contains(MD5_NEW); i++)
 			{
@@ -249,9 +252,7 @@ namespace dcjhelper.Tests
 			helpers[0].Kill(true);
 			helpers[0].WaitForExit();
 			serveFile("a.swf", "a2");
-			startHelper(folder);
-			stream = connect(ports[0]);
-			sendCommand(stream, "initmd5," + webUrl + "list");
+			stream = startAndLoadList();
 			Assert.Equal("a1", getFile(stream, "res/a.swf"));
 		}
 
