@@ -38,8 +38,9 @@ namespace dcjhelper
 					data = myWebClient.DownloadData(url);
 					Console.WriteLine("下载资源{0}", url);
 					Program.OutputDebugLog("下载资源" + url);
-					Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
-					File.WriteAllBytes(path, data);
+					string file = Program.cachePath(path);
+					Directory.CreateDirectory(Path.GetDirectoryName(file));
+					File.WriteAllBytes(file, data);
 					if (md5 != null)
 					{
 						lock (Program.localmd5Change)

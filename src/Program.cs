@@ -37,6 +37,7 @@ namespace dcjhelper
 		public static object localmd5Change = (object)false;
 
 		private static object runCount = (object)0;
+		private static object runCountLock = new object();
 
 		public static object isMD5Loadde = (object)false;
 
@@ -145,7 +146,7 @@ namespace dcjhelper
 
 		public static void checkExitTime_Elapsed(object source, System.Timers.ElapsedEventArgs e)
 		{
-			lock (runCount)
+			lock (runCountLock)
 			{
 				if ((int)runCount <= 0)
 				{
@@ -341,11 +342,19 @@ namespace dcjhelper
 
 				if (mClientSocket != null)
 				{
-					int readCount = mClientSocket.Receive(buffer);
-					string requestMessage = Encoding.UTF8.GetString(buffer, 0, readCount);
-					SendCrossdomain(mClientSocket);
-					Console.WriteLine("843发送安全文件{0}！", mClientSocket.RemoteEndPoint.ToString());
-					OutputDebugLog("843发送安全文件");
+					try
+					{
+						int readCount = mClientSocket.Receive(buffer);
+						string requestMessage = Encoding.UTF8.GetString(buffer, 0, readCount);
+						SendCrossdomain(mClientSocket);
+						Console.WriteLine("843发送安全文件{0}！", mClientSocket.RemoteEndPoint.ToString());
+						OutputDebugLog("843发送安全文件");
+					}
+					catch (Exception ex)
+					{
+						Console.WriteLine("异常843发送安全文件{0}！", ex.Message);
+						OutputDebugLog("异常843发送安全文件" + ex.Message);
+					}
 					mClientSocket.Close();
 				}
 			}
@@ -386,12 +395,20 @@ namespace dcjhelper
 
 				if (mClientSocket != null)
 				{
-					int readCount = mClientSocket.Receive(buffer);
-					//发送信息．
-					string requestMessage = Encoding.UTF8.GetString(buffer, 0, readCount);
-					SendCrossdomain(mClientSocket);
-					Console.WriteLine("发送安全文件{0}！", mClientSocket.RemoteEndPoint.ToString());
-					OutputDebugLog("发送安全文件");
+					try
+					{
+						int readCount = mClientSocket.Receive(buffer);
+						//发送信息．
+						string requestMessage = Encoding.UTF8.GetString(buffer, 0, readCount);
+						SendCrossdomain(mClientSocket);
+						Console.WriteLine("发送安全文件{0}！", mClientSocket.RemoteEndPoint.ToString());
+						OutputDebugLog("发送安全文件");
+					}
+					catch (Exception ex)
+					{
+						Console.WriteLine("异常发送安全文件{0}！", ex.Message);
+						OutputDebugLog("异常发送安全文件" + ex.Message);
+					}
 					mClientSocket.Close();
 				}
 			}
@@ -433,17 +450,17 @@ namespace dcjhelper
 
 				if (clientSocket != null)
 				{	
+					Console.WriteLine("客户端{0}连接成功", clientSocket.RemoteEndPoint.ToString());
 					Thread receiveThread = new Thread(ReceiveMessage);
 					receiveThread.Start(clientSocket);	
 					OutputDebugLog("启动一个客户端");
-					Console.WriteLine("客户端{0}连接成功", clientSocket.RemoteEndPoint.ToString());
 				}
 			}
 		}
 
 		private static void SendCrossdomain(Socket myClientSocket)
 		{
-			string outMessage = "<?xml version=\"1.0\"?><cross-domain-policy><site-control permitted-cross-domain-policies=\"all\"/><allow-access-from domain=\"*\" to-ports=\"*\"/></cross-domain-policy>" + '\0';
+			string outMessage = "<?xml version=\"1.0\"?><cross-domain-policy><site-control permitted-cross-domain-policies=\"all\"/><allow-access-from domain=\"*\" to-ports=\"" + myProt + "\"/></cross-domain-policy>" + '\0';
 			if (myClientSocket != null)
 			{
 				myClientSocket.Send(Encoding.UTF8.GetBytes(outMessage.ToString()));
@@ -451,7 +468,7 @@ namespace dcjhelper
 		}
 		private static void ReceiveMessage(object clientSocket)
 		{
-			lock (runCount)
+			lock (runCountLock)
 			{
 				runCount = (int)runCount + 1;
 			}
@@ -466,7 +483,11 @@ namespace dcjhelper
 			{
 				try
 				{
-					int readCount = mClientSocket.Receive(buffer, moreToRead - totalRead, SocketFlags.None);
+					if (totalRead == buffer.Length)
+					{
+						Array.Resize(ref buffer, buffer.Length * 2);
+					}
+					int readCount = mClientSocket.Receive(buffer, totalRead, Math.Min(moreToRead, buffer.Length) - totalRead, SocketFlags.None);
 					if (buffer[0] == '<' && buffer[1] == 'p' && buffer[2] == 'o' && buffer[3] == 'l' && !isFirstCommand)
 					{
 						OutputDebugLog("主socket发送安全策略文件");
@@ -488,7 +509,7 @@ namespace dcjhelper
 						break;
 					}
 
-					if (moreToRead == 4)
+					if (moreToRead == 4 && totalRead == 4)
 					{
 						moreToRead = BitConverter.ToInt32(buffer, 0);//包头
 						totalRead = 0;
@@ -500,9 +521,9 @@ namespace dcjhelper
 						continue;
 					}
 
+					string s = Encoding.UTF8.GetString(buffer, 0, totalRead);
 					moreToRead = 4;
 					totalRead = 0;
-					string s = Encoding.UTF8.GetString(buffer, 0, readCount);
 					string[] cmds = s.Split(',');
 					if (cmds[0] == CMD_GETFILE && cmds.Length == 3)
 					{
@@ -526,7 +547,7 @@ namespace dcjhelper
                         {
 							Console.WriteLine("{0}请求删除资源{1}", mClientSocket.RemoteEndPoint.ToString(), cmds[1]);
 							OutputDebugLog(mClientSocket.RemoteEndPoint.ToString() + "请求删除资源" + cmds[1]);
-                            File.Delete(path);
+                            File.Delete(cachePath(path));
                         }
                         catch (System.Exception ex)
                         {
@@ -542,7 +563,7 @@ namespace dcjhelper
                         {
 							Console.WriteLine("{0}请求删除目录{1}", mClientSocket.RemoteEndPoint.ToString(), cmds[1]);
 							OutputDebugLog(mClientSocket.RemoteEndPoint.ToString() + "请求删除目录" + cmds[1]);
-                            Directory.Delete(path,true);
+                            Directory.Delete(cachePath(path),true);
                         }
                         catch (System.Exception ex)
                         {
@@ -570,7 +591,7 @@ namespace dcjhelper
 				}
 			}
 			
-			lock (runCount)
+			lock (runCountLock)
 			{
 				runCount = (int)runCount - 1;
 				if ((int)runCount == 0)
@@ -597,6 +618,17 @@ namespace dcjhelper
 				file.Delete();
 			}
 			dirInfo.Delete();
+		}
+
+		//客户端给的路径只能在缓存目录(工作目录)之内
+		public static string cachePath(string path)
+		{
+			string fullPath = Path.GetFullPath(path);
+			if (!fullPath.StartsWith(Path.TrimEndingDirectorySeparator(Environment.CurrentDirectory) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+			{
+				throw new UnauthorizedAccessException("路径不在缓存目录内");
+			}
+			return fullPath;
 		}
 
 		private static int timeGetTime()

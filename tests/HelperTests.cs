@@ -126,21 +126,31 @@ namespace dcjhelper.Tests
 
 		private NetworkStream connect(int port)
 		{
-			return new TcpClient("127.0.0.1", port).GetStream();
+			return new TcpClient("127.0.0.1", port) { ReceiveTimeout = 20000 }.GetStream();
 		}
 
-		private static void sendCommand(NetworkStream stream, string command)
+		// a pause above 0 sends the frame in three pieces: half the length, the rest of it with the text but its last 20 bytes, and those
+		private static void sendCommand(NetworkStream stream, string command, int pause = 0)
 		{
 			byte[] payload = Encoding.UTF8.GetBytes(command);
 			byte[] frame = new byte[4 + payload.Length];
 			BitConverter.GetBytes(payload.Length).CopyTo(frame, 0);
 			payload.CopyTo(frame, 4);
-			stream.Write(frame);
+			if (pause == 0)
+			{
+				stream.Write(frame);
+				return;
+			}
+			foreach (Range piece in new[] { ..2, 2..^20, ^20.. })
+			{
+				stream.Write(frame[piece]);
+				Thread.Sleep(pause);
+			}
 		}
 
-		private string getFile(NetworkStream stream, string path)
+		private string getFile(NetworkStream stream, string path, string query = "", int pause = 0)
 		{
-			sendCommand(stream, "getfile," + path + "," + webUrl + Path.GetFileName(path));
+			sendCommand(stream, "getfile," + path + "," + webUrl + Path.GetFileName(path) + query, pause);
 			byte[] length = new byte[4];
 			stream.ReadExactly(length);
 			byte[] data = new byte[BitConverter.ToInt32(length)];
@@ -165,7 +175,16 @@ namespace dcjhelper.Tests
 		public void PolicyOnTheSecurityPortAndOnTheMainPortBeforeCommands()
 		{
 			startHelper(folder);
-			Assert.EndsWith("<allow-access-from domain=\"*\" to-ports=\"*\"/></cross-domain-policy>\0", askPolicy(connect(ports[1])));
+			Assert.EndsWith("<allow-access-from domain=\"*\" to-ports=\"" + ports[0] + "\"/></cross-domain-policy>\0", askPolicy(connect(ports[1])));
+			// clients that reset their connection stop neither port
+			for (int i = 0; i < 100; i++)
+			{
+				Socket reset = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+				reset.Connect(IPAddress.Loopback, ports[i % 2]);
+				reset.LingerState = new LingerOption(true, 0);
+				reset.Close();
+			}
+			Assert.EndsWith("</cross-domain-policy>\0", askPolicy(connect(ports[1])));
 			serveFile("a.swf", "A");
 			NetworkStream stream = connect(ports[0]);
 			Assert.EndsWith("</cross-domain-policy>\0", askPolicy(stream));
@@ -198,6 +217,8 @@ namespace dcjhelper.Tests
 			NetworkStream stream = connect(ports[0]);
 			Assert.Equal("", getFile(stream, "missing.swf"));
 			Assert.Equal("A", getFile(stream, "a.swf"));
+			// a command over 1024 bytes that arrives in pieces
+			Assert.Equal("A", getFile(stream, "a.swf", "?" + new string('q', 1100), 200));
 		}
 
 		[Fact]
@@ -216,14 +237,23 @@ namespace dcjhelper.Tests
 			Directory.CreateDirectory(Path.Combine(folder, "d/e"));
 			File.WriteAllText(Path.Combine(folder, "d/e/x.swf"), "x");
 			File.WriteAllText(Path.Combine(folder, "y.swf"), "y");
+			// paths outside the cache folder are neither deleted nor written
+			string outside = Directory.CreateTempSubdirectory("dcjhelper").FullName;
+			Directory.CreateDirectory(Path.Combine(outside, "d"));
+			File.WriteAllText(Path.Combine(outside, "y.swf"), "y");
 			serveFile("a.swf", "A");
 			startHelper(folder);
 			NetworkStream stream = connect(ports[0]);
 			sendCommand(stream, "delfile,y.swf");
 			sendCommand(stream, "delpath,d");
-			getFile(stream, "a.swf");
+			sendCommand(stream, "delfile," + Path.Combine(outside, "y.swf"));
+			sendCommand(stream, "delpath,../" + Path.GetFileName(outside) + "/d");
+			Assert.Equal("A", getFile(stream, Path.Combine(outside, "a.swf")));
 			Assert.False(File.Exists(Path.Combine(folder, "y.swf")));
 			Assert.False(Directory.Exists(Path.Combine(folder, "d")));
+			Assert.True(File.Exists(Path.Combine(outside, "y.swf")));
+			Assert.True(Directory.Exists(Path.Combine(outside, "d")));
+			Assert.False(File.Exists(Path.Combine(outside, "a.swf")));
 		}
 
 		[Fact]
