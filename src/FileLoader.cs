@@ -19,7 +19,7 @@ namespace dcjhelper
 		{
 			byte[] data = new byte[0];
 			string md5 = null;
-			if ((bool)Program.isMD5Loadde)
+			if ((bool)Program.isMD5Loaded)
 			{
 				md5 = Program.serverMD5Map[path] as string;
 			}

@@ -27,23 +27,23 @@ namespace dcjhelper
 		public static Hashtable localMD5Map = null;
 		public static Hashtable serverMD5Map = null;
 
-		private static int[] DCJ_Prot = { 8484, 8585 };
-		private static int[] MLJ_Prot = { 8485, 8586 };
-		private static int[] ZSJ_Prot = { 8486, 8587 };
+		private static int[] DCJ_Port = { 8484, 8585 };
+		private static int[] MLJ_Port = { 8485, 8586 };
+		private static int[] ZSJ_Port = { 8486, 8587 };
 
-		private static int myProt = MLJ_Prot[0];
-		private static int securityProt = MLJ_Prot[1];
+		private static int myPort = MLJ_Port[0];
+		private static int securityPort = MLJ_Port[1];
 
 		public static object localmd5Change = (object)false;
 
 		private static object runCount = (object)0;
 		private static object runCountLock = new object();
 
-		public static object isMD5Loadde = (object)false;
+		public static object isMD5Loaded = (object)false;
 
 		public static string updatelisturl;
 
-		public static Thread myThread = null;
+		public static Thread listenClientThread = null;
 
 		public static Thread securityThread = null;
 
@@ -64,8 +64,8 @@ namespace dcjhelper
 			WebRequest.DefaultWebProxy = null;
 			if (args != null && args.Length >= 2)
 			{
-				myProt = int.Parse(args[0]);
-				securityProt = int.Parse(args[1]);
+				myPort = int.Parse(args[0]);
+				securityPort = int.Parse(args[1]);
 			}
 			Console.WriteLine("游戏帮手v0.3");
 			if (!RunOne())
@@ -98,7 +98,7 @@ namespace dcjhelper
 			try
 			{
 				securitySocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-				securitySocket.Bind(new IPEndPoint(ipAdr, securityProt));
+				securitySocket.Bind(new IPEndPoint(ipAdr, securityPort));
 				securitySocket.Listen(10);
 
 				securityThread = new Thread(ListenSecurityConnect);
@@ -111,7 +111,7 @@ namespace dcjhelper
 			{
 				OutputDebugLog("启动安全策略监听失败" + ex.Message);
 				Console.WriteLine("启动安全策略监听失败 {0}", ex.Message);
-				exitProgress();
+				exitProcess();
 				return;
 			}
 
@@ -119,7 +119,7 @@ namespace dcjhelper
 			try
 			{
 				serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-				serverSocket.Bind(new IPEndPoint(ipAdr, myProt));
+				serverSocket.Bind(new IPEndPoint(ipAdr, myPort));
 				serverSocket.Listen(255);
 				OutputDebugLog("启动监听成功");
 				Console.WriteLine("启动监听成功 {0}", serverSocket.LocalEndPoint.ToString());
@@ -128,11 +128,11 @@ namespace dcjhelper
 			{
 				OutputDebugLog("启动监听失败" + ex.Message);
 				Console.WriteLine("启动监听失败 {0}", ex.Message);
-				exitProgress(); return;
+				exitProcess(); return;
 			}
 
-			myThread = new Thread(ListenClientConnect);
-			myThread.Start();
+			listenClientThread = new Thread(ListenClientConnect);
+			listenClientThread.Start();
 			OutputDebugLog("启动等待监听");
 
 			saveMD5Thread = new Thread(tickSaveMD5list);
@@ -150,7 +150,7 @@ namespace dcjhelper
 			{
 				if ((int)runCount <= 0)
 				{
-					exitProgress();
+					exitProcess();
 				}
 				else
 				{
@@ -160,7 +160,7 @@ namespace dcjhelper
 		}
 
 		static object endflag = (object)false;
-		private static void exitProgress()
+		private static void exitProcess()
 		{
 			lock (endflag)
 			{
@@ -206,9 +206,9 @@ namespace dcjhelper
 					serverSocket.Close();
 					try
 					{
-						if (myThread != null)
+						if (listenClientThread != null)
 						{
-							myThread.Join(2000);
+							listenClientThread.Join(2000);
 						}
 					}
 					catch (Exception ex)
@@ -289,9 +289,9 @@ namespace dcjhelper
 
 				lock (localmd5Change)
 				{
-					lock (isMD5Loadde)
+					lock (isMD5Loaded)
 					{
-						if ((bool)isMD5Loadde == false)
+						if ((bool)isMD5Loaded == false)
 						{
 							continue;
 						}
@@ -460,7 +460,7 @@ namespace dcjhelper
 
 		private static void SendCrossdomain(Socket myClientSocket)
 		{
-			string outMessage = "<?xml version=\"1.0\"?><cross-domain-policy><site-control permitted-cross-domain-policies=\"all\"/><allow-access-from domain=\"*\" to-ports=\"" + myProt + "\"/></cross-domain-policy>" + '\0';
+			string outMessage = "<?xml version=\"1.0\"?><cross-domain-policy><site-control permitted-cross-domain-policies=\"all\"/><allow-access-from domain=\"*\" to-ports=\"" + myPort + "\"/></cross-domain-policy>" + '\0';
 			if (myClientSocket != null)
 			{
 				myClientSocket.Send(Encoding.UTF8.GetBytes(outMessage.ToString()));
@@ -719,9 +719,9 @@ namespace dcjhelper
 				}
 				fs.Close();
 			}
-			lock (isMD5Loadde)
+			lock (isMD5Loaded)
 			{
-				isMD5Loadde = true;				
+				isMD5Loaded = true;				
 			}
 			Console.WriteLine("加载md5list列表完成.");
 			OutputDebugLog("加载md5list列表完成.");
@@ -870,18 +870,18 @@ namespace dcjhelper
 
 		private static void compressFile(string inFile, string outFile)
 		{
-			FileStream out1 = new FileStream(outFile, FileMode.Create);
-			ZOutputStream outZStream = new ZOutputStream(out1, -1);
-			FileStream in1 = new FileStream(inFile, FileMode.Open);
+			FileStream outFileStream = new FileStream(outFile, FileMode.Create);
+			ZOutputStream outZStream = new ZOutputStream(outFileStream, -1);
+			FileStream inFileStream = new FileStream(inFile, FileMode.Open);
 			try
 			{
-				CopyStream(in1, outZStream);
+				CopyStream(inFileStream, outZStream);
 			}
 			finally
 			{
 				outZStream.Close();
-				out1.Close();
-				in1.Close();
+				outFileStream.Close();
+				inFileStream.Close();
 			}
 
 		}
