@@ -34,12 +34,12 @@ namespace dcjhelper
 		private static int myPort = MLJ_Port[0];
 		private static int securityPort = MLJ_Port[1];
 
-		public static object localmd5Change = (object)false;
+		public static object localmd5Change = false;
 
-		private static object runCount = (object)0;
+		private static int runCount = 0;
 		private static object runCountLock = new object();
 
-		public static object isMD5Loaded = (object)false;
+		public static object isMD5Loaded = false;
 
 		public static string updatelisturl;
 
@@ -148,7 +148,7 @@ namespace dcjhelper
 		{
 			lock (runCountLock)
 			{
-				if ((int)runCount <= 0)
+				if (runCount <= 0)
 				{
 					exitProcess();
 				}
@@ -159,7 +159,7 @@ namespace dcjhelper
 			}
 		}
 
-		static object endflag = (object)false;
+		static object endflag = false;
 		private static void exitProcess()
 		{
 			lock (endflag)
@@ -345,7 +345,6 @@ namespace dcjhelper
 					try
 					{
 						int readCount = mClientSocket.Receive(buffer);
-						string requestMessage = Encoding.UTF8.GetString(buffer, 0, readCount);
 						SendCrossdomain(mClientSocket);
 						Console.WriteLine("843发送安全文件{0}！", mClientSocket.RemoteEndPoint.ToString());
 						OutputDebugLog("843发送安全文件");
@@ -399,7 +398,6 @@ namespace dcjhelper
 					{
 						int readCount = mClientSocket.Receive(buffer);
 						//发送信息．
-						string requestMessage = Encoding.UTF8.GetString(buffer, 0, readCount);
 						SendCrossdomain(mClientSocket);
 						Console.WriteLine("发送安全文件{0}！", mClientSocket.RemoteEndPoint.ToString());
 						OutputDebugLog("发送安全文件");
@@ -463,14 +461,14 @@ namespace dcjhelper
 			string outMessage = "<?xml version=\"1.0\"?><cross-domain-policy><site-control permitted-cross-domain-policies=\"all\"/><allow-access-from domain=\"*\" to-ports=\"" + myPort + "\"/></cross-domain-policy>" + '\0';
 			if (myClientSocket != null)
 			{
-				myClientSocket.Send(Encoding.UTF8.GetBytes(outMessage.ToString()));
+				myClientSocket.Send(Encoding.UTF8.GetBytes(outMessage));
 			}
 		}
 		private static void ReceiveMessage(object clientSocket)
 		{
 			lock (runCountLock)
 			{
-				runCount = (int)runCount + 1;
+				runCount = runCount + 1;
 			}
 			byte[] buffer = new byte[1024];
 			Socket mClientSocket = (Socket)clientSocket;
@@ -534,7 +532,7 @@ namespace dcjhelper
 					else if (cmds[0] == CMD_INITMD5 && cmds.Length == 2)
 					{
 						string url = cmds[1];
-						if ((bool)isLoadedMd5ListFlag == false)
+						if (isLoadedMd5ListFlag == false)
 						{
 							updatelisturl = url;
 							downloadMD5list();
@@ -593,8 +591,8 @@ namespace dcjhelper
 			
 			lock (runCountLock)
 			{
-				runCount = (int)runCount - 1;
-				if ((int)runCount == 0)
+				runCount = runCount - 1;
+				if (runCount == 0)
 				{
 					checkExitTime.Start();
 				}
@@ -659,8 +657,8 @@ namespace dcjhelper
 			Console.WriteLine("下载MD5耗时:" + Convert.ToString(timeGetTime() - t));
 			OutputDebugLog("下载MD5耗时:" + Convert.ToString(timeGetTime() - t));
 
-			serverMD5Map = (Hashtable)Hashtable.Synchronized(new Hashtable());
-			localMD5Map = (Hashtable)Hashtable.Synchronized(new Hashtable());
+			serverMD5Map = Hashtable.Synchronized(new Hashtable());
+			localMD5Map = Hashtable.Synchronized(new Hashtable());
 			t = timeGetTime();
 			try
 			{
