@@ -344,7 +344,7 @@ namespace dcjhelper
 				{
 					try
 					{
-						int readCount = mClientSocket.Receive(buffer);
+						mClientSocket.Receive(buffer);
 						SendCrossdomain(mClientSocket);
 						Console.WriteLine("843发送安全文件{0}！", mClientSocket.RemoteEndPoint.ToString());
 						OutputDebugLog("843发送安全文件");
@@ -396,7 +396,7 @@ namespace dcjhelper
 				{
 					try
 					{
-						int readCount = mClientSocket.Receive(buffer);
+						mClientSocket.Receive(buffer);
 						//发送信息．
 						SendCrossdomain(mClientSocket);
 						Console.WriteLine("发送安全文件{0}！", mClientSocket.RemoteEndPoint.ToString());
@@ -817,9 +817,9 @@ namespace dcjhelper
 
 			try
 			{
-				if (File.Exists("MD5FILE_NAME.zlib"))
+				if (File.Exists(MD5FILE_NAME + ".zlib"))
 				{
-					File.Delete("MD5FILE_NAME.zlib");
+					File.Delete(MD5FILE_NAME + ".zlib");
 				}
 				compressFile(MD5FILE_NAME + ".tmp", MD5FILE_NAME + ".zlib");
 				if (File.Exists(MD5FILE_NAME))
@@ -859,7 +859,7 @@ namespace dcjhelper
 		{
 			byte[] b = new byte[2000];
 			int i;
-			while ((i = input.Read(b, 0, 2000)) > 0)
+			while ((i = input.Read(b, 0, b.Length)) > 0)
 			{
 				output.Write(b, 0, i);
 			}
