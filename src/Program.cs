@@ -475,7 +475,7 @@ namespace dcjhelper
 			FileLoader fileLoader = new FileLoader(mClientSocket);
 			int moreToRead = 4;
 			int totalRead = 0;
-			bool isFirstCommand = false;
+			bool isFirstCommandDone = false;
 
 			while (true)
 			{
@@ -486,7 +486,7 @@ namespace dcjhelper
 						Array.Resize(ref buffer, buffer.Length * 2);
 					}
 					int readCount = mClientSocket.Receive(buffer, totalRead, Math.Min(moreToRead, buffer.Length) - totalRead, SocketFlags.None);
-					if (buffer[0] == '<' && buffer[1] == 'p' && buffer[2] == 'o' && buffer[3] == 'l' && !isFirstCommand)
+					if (buffer[0] == '<' && buffer[1] == 'p' && buffer[2] == 'o' && buffer[3] == 'l' && !isFirstCommandDone)
 					{
 						OutputDebugLog("主socket发送安全策略文件");
 						Console.WriteLine("主socket发送安全策略文件", mClientSocket.RemoteEndPoint.ToString());
@@ -494,10 +494,10 @@ namespace dcjhelper
 						SendCrossdomain(mClientSocket);
 						moreToRead = 4;
 						totalRead = 0;
-						isFirstCommand = true;
+						isFirstCommandDone = true;
 						continue;
 					}
-					isFirstCommand = true;
+					isFirstCommandDone = true;
 					totalRead += readCount;
 
 					if (readCount == 0)
@@ -773,10 +773,10 @@ namespace dcjhelper
 				int pathLen = outmms.ReadByte();
 				outmms.Read(readbyte, 0, pathLen);
 				string path = Encoding.UTF8.GetString(readbyte, 0, pathLen);
-				int strLen = outmms.ReadByte();
-				outmms.Read(readbyte, 0, strLen);
-				string str = Encoding.UTF8.GetString(readbyte, 0, strLen);
-				table.Add(path, str);
+				int md5Len = outmms.ReadByte();
+				outmms.Read(readbyte, 0, md5Len);
+				string md5 = Encoding.UTF8.GetString(readbyte, 0, md5Len);
+				table.Add(path, md5);
 			}
 			Console.WriteLine("解压耗时:" + Convert.ToString(t1 - t));
 		}
